@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using GALTEREL.Programmer.Protocol;
 using Xunit;
 
@@ -8,12 +7,10 @@ namespace GALTEREL.Programmer.Tests;
 
 public sealed class ConfigurationCodecTests
 {
-    private static readonly TrackerConfiguration Valid = new(273_123_456, "NADEZHDA", TimeSpan.FromMinutes(1), "UBCD7", 12_345);
-
     [Fact]
     public void PatchedBlockDecodesToItsConfigurationAndKeepsOtherBits()
     {
-        var original = Enumerable.Range(0, ConfigurationCodec.ReadBlockLength).Select(i => (byte)(0x80 + i)).ToArray();
+        var original = ProgramTests.SampleBlock();
         var patched = ConfigurationCodec.Patch(original, new(999_999_999, "volna 2", TimeSpan.FromMinutes(10), "ab12cd3", ConfigurationCodec.MaxVendorNumber));
 
         Assert.Equal(new TrackerConfiguration(999_999_999, "VOLNA 2", TimeSpan.FromMinutes(10), "AB12CD3", ConfigurationCodec.MaxVendorNumber), ConfigurationCodec.Decode(patched));
@@ -44,7 +41,7 @@ public sealed class ConfigurationCodecTests
     [InlineData(63, 0, 2, typeof(ArgumentException))]
     public void DecodeRefusesCorruptedBlocks(int length, int index, byte value, Type expected)
     {
-        var block = ConfigurationCodec.Patch(new byte[ConfigurationCodec.ReadBlockLength], Valid)[..length];
+        var block = ProgramTests.SampleBlock()[..length];
         block[index] = value;
         Assert.Throws(expected, () => ConfigurationCodec.Decode(block));
     }
