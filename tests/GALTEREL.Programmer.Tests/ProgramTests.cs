@@ -36,8 +36,9 @@ public sealed class ProgramTests
 
         Assert.Equal(1, exit);
         Assert.Contains(port, error);
-        Assert.Contains(File.ReadLines(DiagnosticLog.FilePath), line => line.Contains("[COMMAND-FATAL]"));
-        Assert.Contains(port, File.ReadAllText(DiagnosticLog.FilePath));
+        var log = File.ReadAllText(DiagnosticLog.FilePath);
+        Assert.Contains("[COMMAND-FATAL]", log);
+        Assert.Contains(port, log);
     }
 
     [Fact]
