@@ -51,6 +51,7 @@ public static class ConfigurationCodec
         if (configuration.Mmsi > MaxMmsi) throw new ArgumentOutOfRangeException(nameof(configuration.Mmsi), "MMSI должен содержать не более 9 цифр.");
         ValidateAscii(configuration.ShipName, NameLength, "Название");
         ValidateAscii(configuration.CallSign, 7, "Позывной");
+        if (configuration.CallSign.Any(c => !char.IsAsciiLetterOrDigit(c) && c != ' ')) throw new ArgumentException("Поле «Позывной» поддерживает только латинские буквы, цифры и пробел.");
         if (configuration.VendorNumber > MaxVendorNumber) throw new ArgumentOutOfRangeException(nameof(configuration.VendorNumber), $"Номер должен быть от 0 до {MaxVendorNumber}.");
         var seconds = configuration.TxInterval.TotalSeconds;
         if (seconds < 30 || seconds > 600 || seconds % 30 != 0)

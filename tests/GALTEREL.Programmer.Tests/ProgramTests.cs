@@ -68,6 +68,7 @@ public sealed class ProgramTests
 
     [Theory]
     [InlineData("interval=45", "Интервал должен быть от 30 секунд до 10 минут с шагом 30 секунд.")]
+    [InlineData("callsign=AB!", "Поле «Позывной» поддерживает только латинские буквы, цифры и пробел.")]
     [InlineData("colour=red", "Использование:")]
     public async Task RefusedValuesLeaveTheTrackerUnchanged(string field, string message)
     {
