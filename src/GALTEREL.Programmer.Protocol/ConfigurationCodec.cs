@@ -61,7 +61,7 @@ public static class ConfigurationCodec
     private static void ValidateRaw(ReadOnlySpan<byte> data)
     {
         var code = data[0];
-        if (code is < 1 or > 20) throw new InvalidDataException($"Повреждённый блок: неверный код интервала 0x{data[0]:X2}.");
+        if (code is < 1 or > 20) throw new InvalidDataException($"Повреждённый блок: неверный код интервала 0x{code:X2}.");
         var mmsi = data[1] | (data[2] << 8) | (data[3] << 16) | (data[4] << 24);
         if ((uint)mmsi > MaxMmsi) throw new InvalidDataException("Повреждённый блок: MMSI находится вне допустимого диапазона.");
         var name = data.Slice(NameOffset, NameLength);
@@ -118,7 +118,7 @@ public static class ConfigurationCodec
             .Reverse()
             .Select(c => (byte)(c & 0x3F))
             .ToArray();
-        var result = new byte[6];
+        var result = new byte[CallSignByteLength];
         for (var index = 0; index < characters.Length; index++)
         {
             var bit = index * 6;
