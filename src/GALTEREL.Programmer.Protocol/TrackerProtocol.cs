@@ -15,13 +15,13 @@ public sealed class TrackerProtocol : ITrackerProtocol
     private static readonly byte[] ReadCommand = [0x51, 0x40];
     private static readonly byte[] ReadResponse = [0x25, 0x40];
     private static readonly byte[] WriteResponse = [0x75, 0x30];
-    private readonly int _readTimeoutMs;
+    private readonly int _operationTimeoutMs;
     private readonly int _probeTimeoutMs;
 
     public TrackerProtocol(TimeSpan? operationTimeout = null)
     {
-        _readTimeoutMs = Math.Max(250, (int)(operationTimeout ?? TimeSpan.FromSeconds(2)).TotalMilliseconds);
-        _probeTimeoutMs = Math.Min(_readTimeoutMs, 700);
+        _operationTimeoutMs = Math.Max(250, (int)(operationTimeout ?? TimeSpan.FromSeconds(2)).TotalMilliseconds);
+        _probeTimeoutMs = Math.Min(_operationTimeoutMs, 700);
     }
 
     public IReadOnlyList<string> GetPortNames() => SerialPort.GetPortNames().OrderBy(PortNumber).ThenBy(x => x, StringComparer.OrdinalIgnoreCase).ToArray();
@@ -97,7 +97,7 @@ public sealed class TrackerProtocol : ITrackerProtocol
 
     private byte[] ReadRawOnce(string portName, CancellationToken token)
     {
-        using var port = Open(portName, _readTimeoutMs);
+        using var port = Open(portName, _operationTimeoutMs);
         Thread.Sleep(100);
         EstablishConnection(port, token);
         Thread.Sleep(50);
@@ -137,7 +137,7 @@ public sealed class TrackerProtocol : ITrackerProtocol
 
     private void WriteOnce(string portName, byte[] configuration, CancellationToken token)
     {
-        using var port = Open(portName, _readTimeoutMs);
+        using var port = Open(portName, _operationTimeoutMs);
         EstablishConnection(port, token);
         Write(port, [0x55, 0x30], token);
         Write(port, configuration, token);
